@@ -1,0 +1,18 @@
+public class DirectoryEx {
+    public static void CreateDirectory(string dir) {
+        if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
+    }
+    public static void CreateDirectoryForFile(string path) {
+        string e = PathEx.RemoveBack(path, 1);
+        CreateDirectory(e);
+    }
+    public static void Move(string srcDir, string dstDir) {
+        Delete(dstDir, true);
+        if (System.IO.Directory.Exists(srcDir)) System.IO.Directory.Move(srcDir, dstDir);
+    }
+    public static void Delete(string path, bool recursive) {
+        if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, recursive);
+    }
+    public DirectoryEx() {
+    }
+}
