@@ -1,0 +1,9 @@
+using System;
+
+namespace MuLauncher
+{
+    public class GameVersion
+    {
+        public String version { get; set; }
+    }
+}

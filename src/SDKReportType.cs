@@ -1,0 +1,11 @@
+namespace MuLauncher
+{
+    public enum SDKReportType
+    {
+        clickNormalInstall,
+        clickSendSms,
+        loginPageSuccess,
+        updateResourceSuccess,
+        successNormalInstall
+    }
+}
