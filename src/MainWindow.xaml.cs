@@ -293,6 +293,12 @@ namespace MuLauncher
 
 		private void Btn_Random_Click(object sender, MouseButtonEventArgs e)
 		{
+			if(_serverInstance._needRealName)
+			{
+				_registerDel = new RegisterDel(RegisterSuccess);
+				new RegistWindow_norvefen(_registerDel) { Owner = this }.ShowDialog();
+				return;
+			}
 			RegistLayerGrid.Visibility = System.Windows.Visibility.Visible;
 			MainLayer.Visibility = System.Windows.Visibility.Hidden;
 		}
