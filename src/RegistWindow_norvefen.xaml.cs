@@ -88,6 +88,7 @@ namespace MuLauncher
             if (_SDKController.isPhoneRegist) {
                 phone = PhoneBox.Text;
                 phoneCode = PhoneCodeBox.Text;
+                account = phone;
                 if (phone.Length < 1) ret = "请输入手机号";
                 else if (phone.Length != 11) ret = "手机号长度不对";
                 else if (phoneCode.Length < 1) ret = "请输入短信验证码";
