@@ -81,7 +81,7 @@ namespace MuLauncher
             }
         }
 
-        private static String HttpGet(String url)
+        internal static String HttpGet(String url)
         {
             return ReadResponse(WebRequest.Create(url));
         }

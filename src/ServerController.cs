@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -148,15 +146,11 @@ namespace MuLauncher
             if (srvlist.Length < 1) return "";
             try
             {
-                using (WebClient client = new WebClient())
-                {
-                    client.Encoding = Encoding.UTF8;
-                    SrvList list = JsonConvert.DeserializeObject<SrvList>(client.DownloadString(srvlist));
-                    if (list == null || list.custom == null) return "";
-                    this._selfIp = client.DownloadString(list.custom.Value<String>("clientIPUrl")).Trim();
-                    this._isWhiteIp = list.whitelist != null && list.whitelist.Contains(this._selfIp);
-                    return list.custom.Value<String>("roleinfoUrl") ?? "";
-                }
+                SrvList list = JsonConvert.DeserializeObject<SrvList>(Command.HttpGet(srvlist));
+                if (list == null || list.custom == null) return "";
+                this._selfIp = Command.HttpGet(list.custom.Value<String>("clientIPUrl")).Trim();
+                this._isWhiteIp = list.whitelist != null && list.whitelist.Contains(this._selfIp);
+                return list.custom.Value<String>("roleinfoUrl") ?? "";
             }
             catch (Exception)
             {
