@@ -1,7 +1,7 @@
 // Stand-in for the launcher's servers, which can't be reached from here: the launcher host (game list,
 // images, notices, server list, role info, client and update packages), the SDK API, the NorveFen account
 // site and the statistics service. It answers any host by path, so a proxy pointing at it takes the
-// launcher's http calls. Its data is in data/; accounts, SMS codes and reports are kept in memory.
+// launcher's http calls; with an https port, a hosts file pointing the hosts at it takes the https ones too. Its data is in data/; accounts, SMS codes and reports are kept in memory.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -34,9 +34,12 @@ namespace StubServer
             this.accounts = JArray.Parse(File.ReadAllText(Path.Combine(dataPath, "accounts.json")));
         }
 
-        public void Start(int port)
+        // httpsPort > 0 also serves https there, with the certificate bound to that port: on Windows by
+        // netsh http add sslcert, under Mono ~/.config/.mono/httplistener/<httpsPort>.cer and .pvk
+        public void Start(int port, int httpsPort = 0)
         {
             listener.Prefixes.Add("http://*:" + port + "/");
+            if (httpsPort > 0) listener.Prefixes.Add("https://*:" + httpsPort + "/");
             listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
         }
@@ -112,6 +115,11 @@ namespace StubServer
                 case "/api/getUserInfo.php":
                     reply = Json(FindAccount("username", form["username"]) == null ? Status(1, "账号不存在")
                         : new JObject { { "status", 0 }, { "data", new JObject { { "is_real_auth", "0" } } } });
+                    break;
+                case "/getpass.php":
+                case "/pureclient/token_login.php":
+                    context.Response.ContentType = "text/html; charset=utf-8";
+                    reply = File.ReadAllBytes(Path.Combine(dataPath, Path.GetFileNameWithoutExtension(path) + ".html"));
                     break;
                 case "/api/tj.php":
                 case "/kingapi":
