@@ -703,6 +703,7 @@ namespace MuLauncher
 						{"VersionURL"			,_serverInstance._modelList.VersionURL}
 					};
 					string[] resolutionTable = Utils.getResolutionTable();
+					if(_serverInstance._resolutionIndex < 1)	InitResolution();
 					string resolution = resolutionTable[_serverInstance._resolutionIndex-1];
 					XmlElement xeRoot = _xmlRoot.SelectSingleNode(_serverInstance.GetXmlName(_serverInstance._selectGame)) as XmlElement;
 					if(xeRoot == null)
