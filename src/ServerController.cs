@@ -53,7 +53,7 @@ namespace MuLauncher
         private String GetModelValue(String id, Func<ModelData, String> value)
         {
             ModelData data = this.GetModelDataByGame(id);
-            return data != null && value(data) != null ? value(data) : "";
+            return data != null ? value(data) ?? "" : "";
         }
 
         // XML 元素名不能以数字开头
