@@ -7,8 +7,9 @@ public class DirectoryEx {
         CreateDirectory(e);
     }
     public static void Move(string srcDir, string dstDir) {
+        if (!System.IO.Directory.Exists(srcDir)) return;
         Delete(dstDir, true);
-        if (System.IO.Directory.Exists(srcDir)) System.IO.Directory.Move(srcDir, dstDir);
+        System.IO.Directory.Move(srcDir, dstDir);
     }
     public static void Delete(string path, bool recursive) {
         if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, recursive);

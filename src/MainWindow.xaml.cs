@@ -348,7 +348,7 @@ namespace MuLauncher
 		private void LoginSuccess()
 		{
 			_xmlRoot.SetAttribute("account", _SDKController._account);
-			_xmlRoot.SetAttribute("password", _SDKController._password);
+			_xmlRoot.SetAttribute("password", Utils.ProtectPassword(_SDKController._password));
 			LoginBack();
 		}
 
@@ -423,7 +423,7 @@ namespace MuLauncher
 					if(hasFile)
 					{
 						_xmlRoot.SetAttribute("account", _SDKController._account);
-						_xmlRoot.SetAttribute("password", _SDKController._password);
+						_xmlRoot.SetAttribute("password", Utils.ProtectPassword(_SDKController._password));
 						Utils.SaveAccount("天使之战账号.txt", _SDKController._account, _SDKController._password);
 						RefreshAccount();
 						StartGame();
@@ -459,7 +459,7 @@ namespace MuLauncher
 		private void RegisterSuccess()
 		{
 			_xmlRoot.SetAttribute("account", _SDKController._account);
-			_xmlRoot.SetAttribute("password", _SDKController._password);
+			_xmlRoot.SetAttribute("password", Utils.ProtectPassword(_SDKController._password));
 			LoginBack();
 		}
 
@@ -468,7 +468,7 @@ namespace MuLauncher
 			if (_xmlRoot.HasAttribute("account") && _xmlRoot.HasAttribute("password"))
 			{
 				AccountBox.Text = _xmlRoot.GetAttribute("account");
-				PasswordBox.Password = _xmlRoot.GetAttribute("password");
+				PasswordBox.Password = Utils.UnprotectPassword(_xmlRoot.GetAttribute("password"));
 			}
 		}
 
@@ -1176,7 +1176,7 @@ namespace MuLauncher
 				GuidanceLayer.Visibility = System.Windows.Visibility.Visible;
 				GuidanceAccount.Text = account;
 				_xmlRoot.SetAttribute("account", _SDKController._account);
-				_xmlRoot.SetAttribute("password", _SDKController._password);
+				_xmlRoot.SetAttribute("password", Utils.ProtectPassword(_SDKController._password));
 				RegistAccountBox.Text = "";
 				RegistPasswordBox.Password = "";
 				PasswordAffirmBox.Password = "";

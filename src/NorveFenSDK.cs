@@ -260,7 +260,7 @@ namespace MuLauncher
         public String GetfcmUrl() {
             if (this._SDKController._token != "")
             {
-                String url = "http://www.account-site.example/pureclient/token_login.php? jwt_token=" + this._SDKController._token + "&gourl=http%3A%2F%2Fwww.account-site.example%2Fusers%2Fusers_index.php";
+                String url = "https://www.account-site.example/pureclient/token_login.php? jwt_token=" + this._SDKController._token + "&gourl=http%3A%2F%2Fwww.account-site.example%2Fusers%2Fusers_index.php";
                 return url;
             }
             else return "";

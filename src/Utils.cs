@@ -85,6 +85,7 @@ namespace MuLauncher
 
         public static void savePassword(JObject json)
         {
+            json["password"] = ProtectPassword((String)json["password"]);
             SaveJson(getPasswordPath((String)json["gameId"]), json);
         }
 
@@ -92,6 +93,26 @@ namespace MuLauncher
         {
             DirectoryEx.CreateDirectoryForFile(path);
             File.WriteAllText(path, json.ToString());
+        }
+
+        // 密码只以当前用户的DPAPI加密形式写入文件
+        public static String ProtectPassword(String password)
+        {
+            byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(password ?? ""), null, DataProtectionScope.CurrentUser);
+            return Convert.ToBase64String(data);
+        }
+
+        // 旧文件里的明文密码原样返回
+        public static String UnprotectPassword(String text)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return text;
+            }
         }
 
         public static void SaveAccount(String fileName, String account, String password)

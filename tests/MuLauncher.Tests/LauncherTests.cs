@@ -23,6 +23,56 @@ namespace MuLauncher.Tests
         }
 
         [Fact]
+        public void RealNamePageGetsTheTokenOverHttps()
+        {
+            SDKController sdk = SDKController.Instance;
+            sdk._token = "token";
+            Assert.StartsWith("https://", sdk.GetfcmUrl());
+            sdk._token = "";
+        }
+
+        [Fact]
+        public void RememberedPasswordIsNotWrittenInPlainText()
+        {
+            Utils.savePassword(new JObject { { "gameId", "1001" }, { "account", "place_8001" }, { "password", "abc12345" }, { "IsRemember", "true" } });
+            try
+            {
+                string text = File.ReadAllText(Utils.getPasswordPath("1001"));
+                Assert.DoesNotContain("abc12345", text);
+                Assert.Equal("abc12345", Utils.UnprotectPassword(JsonConvert.DeserializeObject<RembPassword>(text).password));
+                Assert.Equal("abc12345", Utils.UnprotectPassword("abc12345"));
+            }
+            finally
+            {
+                File.Delete(Utils.getPasswordPath("1001"));
+            }
+        }
+
+        [Fact]
+        public void MoveReplacesTheDestinationOnlyWhenTheSourceExists()
+        {
+            string src = Path.Combine(Path.GetTempPath(), "move_src"), dst = Path.Combine(Path.GetTempPath(), "move_dst");
+            DirectoryEx.Delete(src, true);
+            Directory.CreateDirectory(dst);
+            File.WriteAllText(Path.Combine(dst, "old.txt"), "old");
+            try
+            {
+                DirectoryEx.Move(src, dst);
+                Assert.True(File.Exists(Path.Combine(dst, "old.txt")));
+                Directory.CreateDirectory(src);
+                File.WriteAllText(Path.Combine(src, "new.txt"), "new");
+                DirectoryEx.Move(src, dst);
+                Assert.False(Directory.Exists(src));
+                Assert.True(File.Exists(Path.Combine(dst, "new.txt")));
+                Assert.False(File.Exists(Path.Combine(dst, "old.txt")));
+            }
+            finally
+            {
+                DirectoryEx.Delete(dst, true);
+            }
+        }
+
+        [Fact]
         public void UpdateDetectionFollowsTheLocalVersionFile()
         {
             ServerController server = ServerController.Instance;
