@@ -229,8 +229,9 @@ namespace MuLauncher
 		private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			# region 退出窗口确定界面
+			_xmlDoc.Save(Utils.getUserDataPath());
 			GameOutLayer.Visibility = System.Windows.Visibility.Visible;
-			
+			e.Cancel = true;
 			#endregion
 		}
 
@@ -504,8 +505,10 @@ namespace MuLauncher
 						RefreshGame();
 					}));
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					if (System.Windows.Forms.MessageBox.Show(ex.Message, "提示ModList", MessageBoxButtons.RetryCancel) == System.Windows.Forms.DialogResult.Retry)
+						RequestModelList();
 				}
 			}
 			else
@@ -601,8 +604,10 @@ namespace MuLauncher
 					RefreshUpdatePanel();
 					if(_needDownload || _needUpdate)	DownloadOrStart();
 				}
-				catch
-				{ }
+				catch (Exception ex)
+				{
+					System.Windows.MessageBox.Show(ex.Message, "提示GameVersion");
+				}
 			}
 			else
 			{
@@ -757,7 +762,12 @@ namespace MuLauncher
 					{
 						Command.StartProcess(gameStartPath, arg);
 					}
-					catch (Exception) { }
+					catch (Exception ex)
+					{
+						// 首次安装时登录后会先于下载走到这里，不提示，等下载完成后再启动
+						if (!_firstInstall)	System.Windows.MessageBox.Show(ex.Message, "提示");
+						return;
+					}
 
 					try
 					{
@@ -887,6 +897,11 @@ namespace MuLauncher
 		{
 			downSizeMax = 100;
 			curDownSize = _downloadPercent;
+			if(progressWindow != null)
+			{
+				progressWindow.Maximum = downSizeMax;
+				progressWindow.Value = curDownSize;
+			}
 			_uZiping = true;
 			Command.UnzipFile(filePath, gamePath, gameId, this, new UZipSuccessDelegeate(UZipSuccess));
 		}

@@ -157,8 +157,9 @@ namespace MuLauncher
                     return false;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                MessageBox.Show(e.Message, "提示");
                 return false;
             }
         }

@@ -91,7 +91,7 @@ namespace MuLauncher
             double per = 0.00;
             if (_maximum - _minimum > 0)
             {
-                per = Math.Ceiling(_value / (_maximum - _minimum) * 100);
+                per = Math.Ceiling((_value - _minimum) / (_maximum - _minimum) * 100);
             }
             double step = 100.00 / _count;
             for (int i=0; i< _count; i++)
@@ -116,6 +116,12 @@ namespace MuLauncher
         {
             try{ this.DragMove(); }
             catch{}
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            _tipsTimer.Dispose();
+            base.OnClosed(e);
         }
 
         public void SetWaitStr(string str)
