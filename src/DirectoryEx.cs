@@ -3,8 +3,7 @@ public class DirectoryEx {
         if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
     }
     public static void CreateDirectoryForFile(string path) {
-        string e = PathEx.RemoveBack(path, 1);
-        CreateDirectory(e);
+        CreateDirectory(PathEx.RemoveBack(path, 1));
     }
     public static void Move(string srcDir, string dstDir) {
         if (!System.IO.Directory.Exists(srcDir)) return;
@@ -13,7 +12,5 @@ public class DirectoryEx {
     }
     public static void Delete(string path, bool recursive) {
         if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, recursive);
-    }
-    public DirectoryEx() {
     }
 }
