@@ -248,8 +248,8 @@ namespace MuLauncher
 		{
 			try
 			{
-				string regUrl = _SDKController.GetForgetUrl();
-				Utils.OpenUrl(regUrl);
+				string forgetUrl = _SDKController.GetForgetUrl();
+				Utils.OpenUrl(forgetUrl);
 			}
 			catch (Exception)
 			{ }
@@ -660,14 +660,14 @@ namespace MuLauncher
 		}
 
 		//	启动游戏
-		private void StartGame(bool shotTips = false)
+		private void StartGame(bool showTips = false)
 		{
 			string gameName = _serverInstance.GetGameName(_serverInstance._selectGame);
 			string gameStartPath = Utils.getGameStartPath(_serverInstance._selectGame, gameName);
 			string err = CheckStartGame();
 			if (err.Length > 0)
 			{
-				if (shotTips) System.Windows.MessageBox.Show(err, "提示");
+				if (showTips) System.Windows.MessageBox.Show(err, "提示");
 			}
 			else
 			{
@@ -1106,9 +1106,9 @@ namespace MuLauncher
 			try
 			{
 				double xOffset = ImageScroll.ContentHorizontalOffset;
-				Point ImageSilverPoint = new Point(xOffset, 0);
+				Point offsetPoint = new Point(xOffset, 0);
 				var pTransform = PageImage[_pageIndex].TransformToVisual(ImageScroll);
-				Point point = pTransform.Transform(ImageSilverPoint);
+				Point point = pTransform.Transform(offsetPoint);
 				ImageScroll.ScrollToHorizontalOffset(point.X);
 			}
 			catch { }
@@ -1244,8 +1244,8 @@ namespace MuLauncher
 
 		private void PhonePreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
 		{
-			Regex objAlphaPat = new Regex(@"[^0-9]+");
-			e.Handled = objAlphaPat.IsMatch(e.Text);
+			Regex nonDigits = new Regex(@"[^0-9]+");
+			e.Handled = nonDigits.IsMatch(e.Text);
 		}
 
 		public bool CheckAccount(string str)
