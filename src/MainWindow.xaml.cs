@@ -863,8 +863,7 @@ namespace MuLauncher
 
 		public void HandleProgressTime(Object myObject, EventArgs myEventArgs)
 		{
-			double percent = curDownSize;
-			if (percent <= 0)
+			if (curDownSize <= 0)
 			{
 				Random random = new Random();
 				_step = random.Next(1, 3);
