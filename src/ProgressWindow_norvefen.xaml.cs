@@ -63,7 +63,7 @@ namespace MuLauncher
 
         private void InitUI() {
             _tipsTimer = new System.Windows.Forms.Timer();
-            _tipsTimer.Tick += new EventHandler(this.HandleProgressTime);
+            _tipsTimer.Tick += new EventHandler(this.HandleTipsTime);
             _tipsTimer.Interval = 5000;
             _tipsTimer.Enabled = true;
             _tipsTimer.Start();
@@ -106,7 +106,7 @@ namespace MuLauncher
             Tips.Content = _tipsList[_tipsIndex];
         }
 
-        public void HandleProgressTime(Object myObject, EventArgs myEventArgs)
+        public void HandleTipsTime(Object myObject, EventArgs myEventArgs)
         {
             _tipsIndex = _tipsIndex + 1 < _tipsList.Length ? _tipsIndex + 1 : 0;
 	        RefreshTips();
